@@ -405,7 +405,6 @@ namespace Microsoft.Whos.Shared.Xml
 								}
 								if (!String.IsNullOrEmpty(line))
 								{
-									lastExtractedCharacterIndex = 0;
 									i = 0;
 									parsingComplete = false;
 									continue;
