@@ -96,10 +96,10 @@ namespace Microsoft.Whos.Shared.Xml.Tests
 		public void LinesFollowSectionsContinuationsAndTheEndOfFileCharacter()
 		{
 			string inf = "junk\r\n; comment\r\n[A] ; c\r\nx=1\r\n[B]\r\nCopy = a \\\r\n  b\r\nCopy2 = one\\\r\n, two\r\n" +
-				"Copy3 = a\\\r\n\\\r\nb\r\ny=2\x1Az=3\r\n[C]\r\nw=4\r\n";
+				"Copy3 = a\\\r\n\\\r\nb\r\nCopy4 = x\\\r\n; c\r\ny=2\x1Az=3\r\n[C]\r\nw=4\r\n";
 			Assert.Equal("<inf><section name=\"A\"><item key=\"x\"><field>1</field></item></section><section name=\"B\">" +
 				"<item key=\"Copy\"><field>ab</field></item><item key=\"Copy2\"><field>one</field><field>two</field></item>" +
-				"<item key=\"Copy3\"><field>ab</field></item><item key=\"y\"><field>2</field></item></section></inf>",
+				"<item key=\"Copy3\"><field>ab</field></item><item key=\"Copy4\"><field>x</field></item><item key=\"y\"><field>2</field></item></section></inf>",
 				Load(new InfReader(Input(inf))));
 		}
 	}
