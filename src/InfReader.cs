@@ -42,7 +42,7 @@ namespace Microsoft.Whos.Shared.Xml
 		const char _sectionNameEnd = ']';
 		const char _sectionNameStart = '[';
 		const char _endOfFile = '\x1A';
-		readonly string _nullCharacter = ((char)0).ToString();
+		const string _nullCharacter = "\0";
 
 		public InfReader(Stream input)
 			: this(input, false)
@@ -400,7 +400,7 @@ namespace Microsoft.Whos.Shared.Xml
 								}
 								else
 								{
-									line = line.Replace(_nullCharacter.ToString(), " ");
+									line = line.Replace(_nullCharacter, " ");
 									line = line.TrimStart();
 								}
 								if (!String.IsNullOrEmpty(line))
@@ -462,7 +462,7 @@ namespace Microsoft.Whos.Shared.Xml
 			{
 				// NUL characters are turned into spaces before trimming so they count as
 				// whitespace.
-				line = line.Replace(_nullCharacter.ToString(), " ");
+				line = line.Replace(_nullCharacter, " ");
 				line = line.TrimStart();
 				// Ctrl-Z ends the input. Text before it on the line is kept, and every later line
 				// is dropped.
